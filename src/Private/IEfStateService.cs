@@ -1,0 +1,17 @@
+#region Imports
+
+using System.Threading.Tasks;
+
+#endregion
+
+namespace DatabaseMaintenance.Private
+{
+    internal interface IEfStateService
+    {
+        /// <summary>
+        /// Tells migrated schemas apart from older ones.
+        /// </summary>
+        Task<bool> AnyMigrationAppliedAsync();
+        Task<bool> HasMigrationAsync(string migrationId);
+    }
+}
