@@ -5,8 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Axis.Core.Contracts;
-using Axis.Core.Globalization;
-using Axis.Core.IO;
 using Axis.Core.Logging;
 using Axis.Core.Threading;
 using FirebirdSql.Data.FirebirdClient;
@@ -100,8 +98,8 @@ namespace DatabaseMaintenance.Private
         {
             Log.Info("Setting Database mode to " + accessModeReadOnly);
             var step = accessModeReadOnly
-                ? MaintenanceProgressStep.SettingReadOnlyMode
-                : MaintenanceProgressStep.SettingReadWriteMode;
+                ? MaintenanceProgressStep.SettingReadOnly
+                : MaintenanceProgressStep.SettingReadWrite;
             partialResult.Report(step, ToFileName(connectionString));
 
             var firebirdConfiguration = new FbConfiguration(connectionString);

@@ -56,7 +56,7 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
             Log.Info("Connection opened");
 
             var databaseInfo = new FbDatabaseInfo(connection);
-            return new Version(databaseInfo.OdsVersion, databaseInfo.OdsMinorVersion);
+            return new Version(databaseInfo.GetOdsVersion(), databaseInfo.GetOdsMinorVersion());
         }
         catch (FbException fbException)
         {
@@ -200,7 +200,7 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
         {
             // Reading the active transactions can throw. Its value falls back to a fixed message
             // so the rest of the statistics are still logged.
-            numberOfActiveTransactions = fbDatabaseInfo.ActiveTransactions.ToString(CultureInfo.InvariantCulture);
+            numberOfActiveTransactions = fbDatabaseInfo.GetActiveTransactionsCount().ToString(CultureInfo.InvariantCulture);
         }
         catch (Exception e) when (e.IsNotFatal())
         {
@@ -208,18 +208,18 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
         }
 
         Log.Info("Database content");
-        Log.Info("  ODS version: {0}.{1}", fbDatabaseInfo.OdsVersion, fbDatabaseInfo.OdsMinorVersion);
-        Log.Info("  Firebird Server version: {0}", fbDatabaseInfo.ServerVersion);
-        Log.Info("  Sweep interval: {0}", fbDatabaseInfo.SweepInterval);
-        Log.Info("  Page size: {0}", fbDatabaseInfo.PageSize);
-        Log.Info("  Number of pages: {0}", fbDatabaseInfo.DatabaseSizeInPages);
+        Log.Info("  ODS version: {0}.{1}", fbDatabaseInfo.GetOdsVersion(), fbDatabaseInfo.GetOdsMinorVersion());
+        Log.Info("  Firebird Server version: {0}", fbDatabaseInfo.GetServerVersion());
+        Log.Info("  Sweep interval: {0}", fbDatabaseInfo.GetSweepInterval());
+        Log.Info("  Page size: {0}", fbDatabaseInfo.GetPageSize());
+        Log.Info("  Number of pages: {0}", fbDatabaseInfo.GetDatabaseSizeInPages());
         Log.Info("  Number of active transactions: {0}", numberOfActiveTransactions);
-        Log.Info("  Number of the next transaction: {0}", fbDatabaseInfo.NextTransaction);
-        Log.Info("  Purge count: {0}", fbDatabaseInfo.PurgeCount);
-        Log.Info("  Number of page reads: {0}", fbDatabaseInfo.Reads);
-        Log.Info("  Number of page writes: {0}", fbDatabaseInfo.Writes);
-        Log.Info("  Backout count: {0}", fbDatabaseInfo.BackoutCount);
-        Log.Info("  Expunge count: {0}", fbDatabaseInfo.ExpungeCount);
+        Log.Info("  Number of the next transaction: {0}", fbDatabaseInfo.GetNextTransaction());
+        Log.Info("  Purge count: {0}", fbDatabaseInfo.GetPurgeCount());
+        Log.Info("  Number of page reads: {0}", fbDatabaseInfo.GetReads());
+        Log.Info("  Number of page writes: {0}", fbDatabaseInfo.GetWrites());
+        Log.Info("  Backout count: {0}", fbDatabaseInfo.GetBackoutCount());
+        Log.Info("  Expunge count: {0}", fbDatabaseInfo.GetExpungeCount());
     }
 
     [Pure]

@@ -10,13 +10,13 @@ namespace DatabaseMaintenance.Private
 	internal class FileSystemUtils : IFileSystemUtils
 	{
 		/// <summary>
-		/// Waits delay after each failed attempt, including the last one. With attempts of 0 or
+		/// Waits interval after each failed attempt, including the last one. With maxAttempts of 0 or
 		/// less, nothing is tried and the method returns false.
 		/// </summary>
-		public async Task<bool> TryDeleteFileAsync(string filePath, int attempts, TimeSpan delay)
+		public async Task<bool> TryDeleteFileAsync(string filePath, int maxAttempts, TimeSpan interval)
 		{
 			Log.Info($"Deleting file {filePath}");
-			for (var i = 0; i < attempts; i++)
+			for (var i = 0; i < maxAttempts; i++)
 			{
 				try
 				{
@@ -27,7 +27,7 @@ namespace DatabaseMaintenance.Private
 				catch (Exception ex) when (ex.IsNotFatal())
 				{
 					Log.Info($"Could not deleted file {filePath}: {ex.Message}");
-					await Task.Delay(delay);
+					await Task.Delay(interval);
 				}
 			}
 

@@ -14,4 +14,12 @@ namespace DatabaseMaintenance.Private
         Task<bool> AnyMigrationAppliedAsync();
         Task<bool> HasMigrationAsync(string migrationId);
     }
+
+    internal interface IConnectionStringEfStateService : IEfStateService
+    {
+    }
+
+    internal interface IFbTransactionEfStateService : IEfStateService
+    {
+    }
 }

@@ -12,7 +12,7 @@ namespace DatabaseMaintenance.Private
         /// <summary>
         /// Retries the delete up to the given number of attempts, waiting between them.
         /// </summary>
-        Task<bool> TryDeleteFileAsync(string filePath, int attempts, TimeSpan delay);
+        Task<bool> TryDeleteFileAsync(string filePath, int maxAttempts, TimeSpan interval);
 
         void CopyFile(string sourceFilePath, string destinationFilePath);
         void MoveFile(string sourceFilePath, string destinationFilePath);
