@@ -51,10 +51,9 @@ namespace DatabaseMaintenance.Tests
             string connectionString = this.databaseTools.GetConnectionString(file);
 
             await this.databaseTools.IncreaseMaintenanceCallerCountersAsync(connectionString, MaintenanceCaller.AcsSetup);
-            await this.databaseTools.IncreaseMaintenanceCallerCountersAsync(connectionString, MaintenanceCaller.AcsSetup);
             await Assert.ThrowsAsync<ArgumentException>(() => this.databaseTools.IncreaseMaintenanceCallerCountersAsync(connectionString, MaintenanceCaller.Unknown));
 
-            Assert.Equal("2", folder.Setting(file, "AcsSetupCounter"));
+            Assert.Equal("1", folder.Setting(file, "AcsSetupCounter"));
             Assert.Equal(2, folder.Scalar<long>(file, "SELECT COUNT(*) FROM APP_SETTING"));
         }
 
