@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Axis.Core.Threading;
-using DatabaseMaintenance;
 
 namespace DatabaseMaintenance.Example
 {

@@ -15,8 +15,8 @@ namespace DatabaseMaintenance
         public static IMaintenance CreateMaintenance()
         {
             var databaseService = new DatabaseService();
-            Func<string, IConnectionStringEfStateService> efStateServiceProvider = connectionString => new ConnectionStringEfStateService(connectionString, databaseService);
-            var databaseTools = CreateDatabaseTools(databaseService, efStateServiceProvider);
+            var efStateServiceProvider = ConnectionStringEfStateServiceProvider(databaseService);
+            var databaseTools = CreateDatabaseTools(databaseService);
             var fileSystemUtils = new FileSystemUtils();
             var constraintsFixer = new ConstraintsFixer(databaseService);
             var duplicateIdFixer = new DuplicateIdFixer(databaseService);
@@ -40,15 +40,19 @@ namespace DatabaseMaintenance
 
         public static IDatabaseTools CreateDatabaseTools()
         {
-            var databaseService = new DatabaseService();
-            return CreateDatabaseTools(databaseService, connectionString => new ConnectionStringEfStateService(connectionString, databaseService));
+            return CreateDatabaseTools(new DatabaseService());
         }
 
-        private static IDatabaseTools CreateDatabaseTools(DatabaseService databaseService, Func<string, IConnectionStringEfStateService> efStateServiceProvider)
+        private static IDatabaseTools CreateDatabaseTools(DatabaseService databaseService)
         {
             return new DatabaseTools(
                 databaseService,
-                new AppSettingsSqlFactory(efStateServiceProvider, transaction => new FbTransactionEfStateService(transaction, databaseService)));
+                new AppSettingsSqlFactory(ConnectionStringEfStateServiceProvider(databaseService), transaction => new FbTransactionEfStateService(transaction, databaseService)));
+        }
+
+        private static Func<string, IConnectionStringEfStateService> ConnectionStringEfStateServiceProvider(DatabaseService databaseService)
+        {
+            return connectionString => new ConnectionStringEfStateService(connectionString, databaseService);
         }
     }
 }
