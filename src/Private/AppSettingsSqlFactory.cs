@@ -1,6 +1,7 @@
 namespace DatabaseMaintenance.Private
 {
     using System;
+    using System.Globalization;
     using System.Threading.Tasks;
     using FirebirdSql.Data.FirebirdClient;
 
@@ -67,7 +68,7 @@ namespace DatabaseMaintenance.Private
                 var identifiers = await this.GetTableIdentifiersAsync();
                 // The timestamp is UTC, formatted with the invariant pattern so Firebird can cast
                 // it. Both timestamp columns get the same value.
-                var currentTimestamp = $"CAST('{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff}' AS TIMESTAMP)";
+                var currentTimestamp = $"CAST('{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}' AS TIMESTAMP)";
                 return $@"
 					INSERT INTO {identifiers.Table_AppSetting} (
 						{identifiers.Column_Id},

@@ -82,6 +82,7 @@ namespace DatabaseMaintenance.Private
                     databaseFilePath: databaseFilePath,
                     backupFilePath: backupFilePath,
                     compressedFilePath: compressedDataBaseFilePath,
+                    connectionString: connectionString,
                     partialResult: partialResult
                 );
                 return e.MaintenanceResult;
@@ -299,13 +300,14 @@ namespace DatabaseMaintenance.Private
         /// <summary>
         /// Rollback: deletes the damaged database and the temporary backup, then copies the saved
         /// file back. The database is deleted only when a saved copy exists, so the file is never
-        /// removed with nothing to replace it.
+        /// removed with nothing to replace it; without a saved copy it is set back to read-write.
         /// </summary>
         private async Task AbortMaintenanceAsync
         (
             string databaseFilePath,
             string backupFilePath,
             string compressedFilePath,
+            string connectionString,
             IPartialResult<MaintenanceProgress> partialResult,
             bool restoreFromBackup = true
         )
@@ -343,6 +345,17 @@ namespace DatabaseMaintenance.Private
                 // File.Copy without overwrite throws if the database file is still present, which
                 // happens when the database existed but no saved copy did.
                 File.Copy(backupFilePath, databaseFilePath);
+            }
+            else if (File.Exists(databaseFilePath))
+            {
+                try
+                {
+                    SetDatabaseAccessMode(connectionString, accessModeReadOnly: false, partialResult: partialResult);
+                }
+                catch (CompressionException)
+                {
+                    // Already logged; the result of the failed step is returned.
+                }
             }
         }
 

@@ -140,12 +140,12 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
     /// <inheritdoc />
     public async Task ClearServerIdAsync(string databaseFilePath)
     {
-        var sourceConnectionString = GetConnectionString(databaseFilePath);
-
         if (!File.Exists(databaseFilePath))
         {
             throw new FileNotFoundException("The database file can not be found.", databaseFilePath);
         }
+
+        var sourceConnectionString = GetConnectionString(databaseFilePath);
 
         // Databases below version 101 are rejected before anything is written.
         if (await GetDbVersionAsync(sourceConnectionString) < MinimumDatabaseVersionServerId)
@@ -315,8 +315,9 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
             Log.Warn(
                 string.Format(
                     CultureInfo.InvariantCulture,
-                    "Failed to connect to {0}: " + fbException,
-                    connection.Database));
+                    "Failed to connect to {0}: {1}",
+                    connection.Database,
+                    fbException));
             return false;
         }
         catch (DllNotFoundException dllNotFoundException)

@@ -74,7 +74,7 @@ namespace DatabaseMaintenance.Private
 
                 if (!this.fileSystemUtils.FileExists(maintenanceInfo.DatabaseFilePath))
                 {
-                    Log.Warn(string.Format(CultureInfo.InvariantCulture, "Cannot find database: " + maintenanceInfo.DatabaseFilePath));
+                    Log.Warn(string.Format(CultureInfo.InvariantCulture, "Cannot find database: {0}", maintenanceInfo.DatabaseFilePath));
                     return MaintenanceResult.DatabaseNotFound;
                 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using DatabaseMaintenance.Exceptions;
@@ -24,6 +25,7 @@ namespace DatabaseMaintenance.Tests
             Assert.Equal(new Version(12, 0), this.databaseTools.GetOdsVersion(connectionString));
             this.databaseTools.LogDatabaseInformation(connectionString);
             this.databaseTools.Close(connectionString);
+            Assert.Contains("Firebird3_x64", this.databaseTools.GetConnectionString(folder.Create("ACS{.FDB", 42)));
         }
 
         [Fact]
@@ -50,11 +52,13 @@ namespace DatabaseMaintenance.Tests
             string file = folder.Create("ACS.FDB", 300, "20200101000000_Initial");
             string connectionString = this.databaseTools.GetConnectionString(file);
 
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
             await this.databaseTools.IncreaseMaintenanceCallerCountersAsync(connectionString, MaintenanceCaller.AcsSetup);
             await Assert.ThrowsAsync<ArgumentException>(() => this.databaseTools.IncreaseMaintenanceCallerCountersAsync(connectionString, MaintenanceCaller.Unknown));
 
             Assert.Equal("1", folder.Setting(file, "AcsSetupCounter"));
             Assert.Equal(2, folder.Scalar<long>(file, "SELECT COUNT(*) FROM APP_SETTING"));
+            Assert.Equal(DateTime.UtcNow.Year, folder.Scalar<DateTime>(file, "SELECT LAST_SAVED FROM APP_SETTING WHERE \"KEY\" = @p0", "AcsSetupCounter").Year);
         }
 
         [Fact]

@@ -176,6 +176,19 @@ namespace DatabaseMaintenance.Tests
         }
 
         [Fact]
+        public async Task FailedCompressionLeavesTheDatabaseWritable()
+        {
+            using var folder = new TestFolder();
+            string file = folder.Create("ACS.FDB", 300);
+            File.CreateSymbolicLink(file + ".fbk", Path.Combine(folder.Path, "missing", "ACS.FDB.fbk"));
+            var info = Assert.Single(await ListAsync(folder));
+
+            Assert.Equal(MaintenanceResult.CompressionFailed, (await MaintainAsync(info)).Result);
+
+            Assert.Equal(0, folder.Scalar<short>(file, "SELECT MON$READ_ONLY FROM MON$DATABASE"));
+        }
+
+        [Fact]
         public async Task KeepsTheNewestNineBackupsAndDropsEmptyLegacyFolders()
         {
             using var folder = new TestFolder();
