@@ -29,7 +29,7 @@ namespace DatabaseMaintenance
                 default:
                     // Any enum value without a case here, including a numeric value cast into the
                     // enum, throws rather than returning a path.
-                    throw new ArgumentOutOfRangeException("databaseSource", databaseSource, (string)null);
+                    throw new ArgumentOutOfRangeException(nameof(databaseSource), databaseSource, null);
             }
         }
     }
