@@ -23,20 +23,14 @@ namespace DatabaseMaintenance.Private
         /// </summary>
         public async Task CleanUpTableAsync(string connectionString, string foreignKey, string primaryKey, IPartialResult<MaintenanceProgress> partialResult)
         {
-            string[] tokensChildTableConstraintColumnName = foreignKey.Split(new char[1]
-            {
-                '.'
-            }, 2, StringSplitOptions.None);
+            string[] tokensChildTableConstraintColumnName = foreignKey.Split(new[] { '.' }, 2, StringSplitOptions.None);
 
             string childTable = tokensChildTableConstraintColumnName[0];
             // From here on, foreignKey holds only the column name, so the log and exception
             // messages below name the column, not the table.
             foreignKey = tokensChildTableConstraintColumnName[1];
 
-            string[] tokensParentTableConstraintColumnName = primaryKey.Split(new char[1]
-            {
-                '.'
-            }, 2, StringSplitOptions.None);
+            string[] tokensParentTableConstraintColumnName = primaryKey.Split(new[] { '.' }, 2, StringSplitOptions.None);
             string parentTable = tokensParentTableConstraintColumnName[0];
             primaryKey = tokensParentTableConstraintColumnName[1];
 
@@ -45,7 +39,7 @@ namespace DatabaseMaintenance.Private
             {
                 // Counting and deleting run in one transaction, so the reported count matches the
                 // rows that get removed.
-                await this.databaseService.TransactionAsync(connectionString, async (FbTransaction transaction) =>
+                await this.databaseService.TransactionAsync(connectionString, async transaction =>
                 {
                     // The query is passed as two format fragments, table and column names are
                     // written in directly, and COUNT is cast to BIGINT so it reads as long.
