@@ -44,7 +44,7 @@ namespace DatabaseMaintenance.Private
 
             // The temporary backup sits next to the database, so "data.fdb" produces
             // "data.fdb.fbk". The same path is cleaned up on success and on abort.
-            string compressedDataBaseFilePath = databaseFilePath + ".fbk";
+            string compressedDatabaseFilePath = databaseFilePath + ".fbk";
             try
             {
                 // The database is made read-only before validation and backup, so no writes land
@@ -53,22 +53,22 @@ namespace DatabaseMaintenance.Private
 
                 await ValidateAsync(connectionString, partialResult);
 
-                await CompressAsync(connectionString, compressedDataBaseFilePath, partialResult);
+                await CompressAsync(connectionString, compressedDatabaseFilePath, partialResult);
 
                 // The restore replaces this file, so open connections to it are closed first.
                 databaseTools.Close(connectionString);
 
                 // The backup file may still be held open for a short time after the service
                 // returns. The restore waits up to 30 seconds for the handle to be released.
-                await fileSystemUtils.WaitForFileHandleAsync(compressedDataBaseFilePath, TimeSpan.FromSeconds(30));
+                await fileSystemUtils.WaitForFileHandleAsync(compressedDatabaseFilePath, TimeSpan.FromSeconds(30));
 
                 // The connection string is built again after Close. Everything from here on,
                 // including SetDatabaseOptions, uses the new string.
                 connectionString = databaseTools.GetLatestFirebirdConnectionString(databaseFilePath);
 
-                await RebuildAsync(connectionString, compressedDataBaseFilePath, partialResult);
+                await RebuildAsync(connectionString, compressedDatabaseFilePath, partialResult);
 
-                await RemoveCompressedFileAsync(compressedDataBaseFilePath, partialResult);
+                await RemoveCompressedFileAsync(compressedDatabaseFilePath, partialResult);
 
                 SetDatabaseAccessMode(connectionString, accessModeReadOnly: false, partialResult: partialResult);
             }
@@ -81,7 +81,7 @@ namespace DatabaseMaintenance.Private
                 (
                     databaseFilePath: databaseFilePath,
                     backupFilePath: backupFilePath,
-                    compressedFilePath: compressedDataBaseFilePath,
+                    compressedFilePath: compressedDatabaseFilePath,
                     connectionString: connectionString,
                     partialResult: partialResult
                 );
@@ -250,7 +250,7 @@ namespace DatabaseMaintenance.Private
             if (errors.Any())
             {
                 Log.Warn("Database rebuild failed due to gbak errors.");
-                errors.ToList().ForEach
+                errors.ForEach
                 (
                     error => { Log.Warn(error); }
                 );
@@ -363,7 +363,7 @@ namespace DatabaseMaintenance.Private
         /// Returns only the file-name part of the Database entry in the connection string, for
         /// progress and log messages.
         /// </summary>
-        private static String ToFileName(string connectionString)
+        private static string ToFileName(string connectionString)
         {
             var fbConnectionStringBuilder = new FbConnectionStringBuilder(connectionString);
             return Path.GetFileName(fbConnectionStringBuilder.Database);
