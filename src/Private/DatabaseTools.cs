@@ -7,6 +7,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using Axis.Core.Logging;
+using CA.Core;
 using DatabaseMaintenance.Exceptions;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
@@ -27,14 +28,14 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
     /// Client library paths are resolved relative to the folder of this assembly, not the working
     /// directory.
     /// </summary>
-    private readonly string locations = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+    private readonly string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
     /// <inheritdoc />
     public double EstimateMaxMaintenanceTime(long databaseSize)
     {
         // Scales the size in GiB by 1.5 and rounds up to the next multiple of 10; for example, 3
         // GiB gives ceil(4.5) * 10 = 50, and a size of 0 gives 0.
-        return Math.Ceiling(databaseSize / 1073741824.0 * 15 / 10) * 10;
+        return Math.Ceiling(databaseSize / (double)DataSize.Gigabyte * 15 / 10) * 10;
     }
 
     /// <inheritdoc />
@@ -107,7 +108,7 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
         string connectionString,
         MaintenanceCaller callerOrigin)
     {
-        var caller = GetCallerNameAndId(callerOrigin);
+        var caller = GetCaller(callerOrigin);
 
         try
         {
@@ -132,7 +133,7 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
         catch (FbException exception)
         {
             // Only Firebird errors are logged and swallowed. Any other error, including an unknown
-            // caller origin from GetCallerNameAndId, reaches the caller.
+            // caller origin from GetCaller, reaches the caller.
             Log.Error("Update of maintenance origin counter failed: {0}", exception);
         }
     }
@@ -223,7 +224,7 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
     }
 
     [Pure]
-    private static Caller GetCallerNameAndId(MaintenanceCaller callerOrigin)
+    private static Caller GetCaller(MaintenanceCaller callerOrigin)
     {
         // Each maintenance tool has its own counter key. An enum value not listed here is rejected
         // with an ArgumentException.
@@ -339,7 +340,7 @@ internal class DatabaseTools(IDatabaseService databaseService, IAppSettingsSqlFa
             Dialect = 3,
             Pooling = false,
             NoGarbageCollect = true,
-            ClientLibrary = Path.Combine(locations, firebirdClientLibraryPath)
+            ClientLibrary = Path.Combine(assemblyDirectory, firebirdClientLibraryPath)
         }.ConnectionString;
     }
 
