@@ -1,6 +1,7 @@
 using FirebirdSql.Data.FirebirdClient;
 using System;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 
 namespace DatabaseMaintenance.Private
 {
@@ -18,7 +19,7 @@ namespace DatabaseMaintenance.Private
 		/// <summary>
 		/// Returns false when the history table is missing or empty.
 		/// </summary>
-		public async System.Threading.Tasks.Task<bool> AnyMigrationAppliedAsync()
+		public async Task<bool> AnyMigrationAppliedAsync()
 		{
 			var exists = await TableExistsAsync(EfMigrationsHistoryTable);
 			if (exists)
@@ -28,7 +29,7 @@ namespace DatabaseMaintenance.Private
 			return exists;
 		}
 
-		public async System.Threading.Tasks.Task<bool> HasMigrationAsync(string migrationId)
+		public async Task<bool> HasMigrationAsync(string migrationId)
 		{
 			var exists = await TableExistsAsync(EfMigrationsHistoryTable);
 			if (exists)
@@ -38,27 +39,27 @@ namespace DatabaseMaintenance.Private
 			return exists;
 		}
 
-		protected async System.Threading.Tasks.Task<bool> TableExistsAsync(string tableName)
+		protected async Task<bool> TableExistsAsync(string tableName)
 		{
 			// A missing row reads as null, which becomes 0 and so false.
 			return (await ExecuteScalarAsync<int?>(FormattableStringFactory.Create("SELECT 1 FROM RDB$RELATIONS WHERE RDB$RELATION_NAME = '{0}'", tableName))).GetValueOrDefault() > 0;
 		}
 
-		protected async System.Threading.Tasks.Task<long> TableRowCountAsync(string tableName)
+		protected async Task<long> TableRowCountAsync(string tableName)
 		{
 			// Returns -1 when no value comes back, which still counts as "no migrations". The name
 			// is quoted because EF creates the history table with case-sensitive identifiers.
 			return (await ExecuteScalarAsync<long?>(FormattableStringFactory.Create("SELECT COUNT(*) FROM \"{0}\"", tableName))).GetValueOrDefault(-1);
 		}
 
-		protected async System.Threading.Tasks.Task<bool> ColumnValueExistsAsync(string tableName, string columnName, string value)
+		protected async Task<bool> ColumnValueExistsAsync(string tableName, string columnName, string value)
 		{
 			// Values are embedded as text literals, so a value containing a quote breaks the
 			// statement.
 			return (await ExecuteScalarAsync<int?>(FormattableStringFactory.Create("SELECT 1 FROM \"{0}\" WHERE \"{1}\" = '{2}'", tableName, columnName, value))).GetValueOrDefault() > 0;
 		}
 
-		protected abstract System.Threading.Tasks.Task<T> ExecuteScalarAsync<T>(FormattableString sql);
+		protected abstract Task<T> ExecuteScalarAsync<T>(FormattableString sql);
 	}
 
 	internal class FbTransactionEfStateService : EfStateService, IFbTransactionEfStateService
@@ -75,7 +76,7 @@ namespace DatabaseMaintenance.Private
 		/// Runs every check inside the caller's transaction, so it sees that transaction's
 		/// uncommitted changes.
 		/// </summary>
-		protected override System.Threading.Tasks.Task<T> ExecuteScalarAsync<T>(FormattableString sql)
+		protected override Task<T> ExecuteScalarAsync<T>(FormattableString sql)
 		{
 			return databaseService.ExecuteScalarAsync<T>(transaction, sql);
 		}
