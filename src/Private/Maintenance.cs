@@ -47,11 +47,10 @@ namespace DatabaseMaintenance.Private
         {
             // Only sources whose database file exists produce an entry; all are inspected in
             // parallel.
-            var maintenanceInfos = await Task.WhenAll((from databaseSource in Enum.GetValues(typeof(DatabaseSource)).Cast<DatabaseSource>()
-                                                       let databaseFilePath = parameters.DatabasePath.GetDatabaseFilePath(databaseSource)
-                                                       where File.Exists(databaseFilePath)
-                                                       select this.GetMaintenanceInfoAsync(parameters, databaseSource, databaseFilePath)));
-            return maintenanceInfos;
+            return await Task.WhenAll(from databaseSource in Enum.GetValues(typeof(DatabaseSource)).Cast<DatabaseSource>()
+                                      let databaseFilePath = parameters.DatabasePath.GetDatabaseFilePath(databaseSource)
+                                      where File.Exists(databaseFilePath)
+                                      select this.GetMaintenanceInfoAsync(parameters, databaseSource, databaseFilePath));
         }
 
         /// <summary>

@@ -69,8 +69,7 @@ namespace DatabaseMaintenance.Private
             }
 
             var prefix = GetFolderPrefix(backupType);
-            var backupFolders = Directory.GetDirectories(backupRootDir, Txt.I($"{prefix}*"));
-            return backupFolders;
+            return Directory.GetDirectories(backupRootDir, Txt.I($"{prefix}*"));
         }
 
         private IEnumerable<string> GetBackupArchiveFiles(BackupType backupType, string backupRootDir)
@@ -81,8 +80,7 @@ namespace DatabaseMaintenance.Private
             }
 
             var prefix = GetFolderPrefix(backupType);
-            var backupFiles = Directory.GetFiles(backupRootDir, Txt.I($"{prefix}*{ArchiveFileSuffix}"));
-            return backupFiles;
+            return Directory.GetFiles(backupRootDir, Txt.I($"{prefix}*{ArchiveFileSuffix}"));
         }
 
         private bool TryRemoveBackup(string backup)
